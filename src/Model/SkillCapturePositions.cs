@@ -1,0 +1,26 @@
+using System.Drawing;
+using System.IO;
+
+using D4BuildGenerator.Storage;
+
+namespace D4BuildGenerator.Model;
+
+/// <summary>
+/// The recorded screen points whose hovers capture the skills.
+/// </summary>
+public static class SkillCapturePositions
+{
+	internal static string FilePath() => Path.Combine(StoragePaths.Root, "capture-positions-skills.json");
+
+	/// <summary>
+	/// Null when the file is missing, empty or unreadable. Otherwise the points come in saved
+	/// order.
+	/// </summary>
+	public static IReadOnlyList<Point>? Load() => PointFile.Load(FilePath());
+
+	/// <summary>
+	/// Replaces the whole file.
+	/// </summary>
+	public static void Save(IEnumerable<Point> points) =>
+		PointFile.Save(FilePath(), points);
+}

@@ -1,0 +1,79 @@
+using System.Drawing;
+using System.IO;
+using Tesseract;
+
+namespace D4BuildGenerator.Ocr;
+
+/// <summary>
+/// Long-lived Tesseract engine. Loading it is expensive (model init), so hold
+/// one per app instance and Dispose on shutdown.
+/// </summary>
+public sealed class OcrEngine : IDisposable
+{
+    // Upscale applied before recognition; word boxes are mapped back by it.
+    private const float PrepScale = 2f;
+
+    private readonly TesseractEngine _engine;
+
+    public OcrEngine(string? tessDataPath = null)
+    {
+        tessDataPath ??= Path.Combine(AppContext.BaseDirectory, "tessdata");
+        // Needs eng.traineddata in the folder; the LSTM-only mode requires LSTM models.
+        _engine = new TesseractEngine(tessDataPath, "eng", EngineMode.LstmOnly);
+        // Sparse text finds scattered tooltip lines without expecting a page layout.
+        _engine.DefaultPageSegMode = PageSegMode.SparseText;
+    }
+
+    /// <summary>Recognizes the frame's text, with each word's box in frame pixels.</summary>
+    public OcrResult Run(Bitmap frame)
+    {
+        // The threshold of 140 is the ImagePrep default, passed explicitly here.
+        using var prepared = ImagePrep.Prepare(frame, PrepScale, 140);
+        using var pix = PixConverter.ToPix(prepared);
+        using var page = _engine.Process(pix);
+
+        string text = page.GetText() ?? "";
+        // The page confidence comes as a 0-1 fraction; word confidences are already in 0-100, so
+        // both read on one scale.
+        float meanConfidence = page.GetMeanConfidence() * 100f;
+        var words = new List<OcrWord>();
+        using (var iter = page.GetIterator())
+        {
+            iter.Begin();
+            do
+            {
+                // continue in a do-while still runs the Next check, so skipped entries move the
+                // iterator along.
+                if (!iter.TryGetBoundingBox(PageIteratorLevel.Word, out Rect box)) continue;
+                string word = iter.GetText(PageIteratorLevel.Word)?.Trim() ?? "";
+                if (word.Length == 0) continue;
+                float confidence = iter.GetConfidence(PageIteratorLevel.Word);
+                words.Add(new OcrWord(word, confidence, ToFrameSpace(box, frame)));
+            } while (iter.Next(PageIteratorLevel.Word));
+        }
+
+        return new OcrResult { Text = text, MeanConfidence = meanConfidence, Words = words };
+    }
+
+    // Maps a box on the upscaled image back onto the frame, clipped to it.
+    private static Rectangle ToFrameSpace(Rect r, Bitmap frame)
+    {
+        // At scale 2, a box from 101 to 150 maps to x 51 (50.5 rounds to even 50? no, Math.Round
+        // gives 50) and width 25.
+        int x = (int)Math.Round(r.X1 / PrepScale);
+        int y = (int)Math.Round(r.Y1 / PrepScale);
+        // Ceiling, so a mapped box never ends up narrower than the word.
+        int w = (int)Math.Ceiling(r.Width / PrepScale);
+        int h = (int)Math.Ceiling(r.Height / PrepScale);
+        // Rounding can push the box past the frame edge; intersecting clips it, and a box fully
+        // outside comes back empty.
+        return Rectangle.Intersect(
+            new Rectangle(0, 0, frame.Width, frame.Height),
+            new Rectangle(x, y, Math.Max(1, w), Math.Max(1, h)));
+    }
+
+    public void Dispose()
+    {
+        _engine.Dispose();
+    }
+}
