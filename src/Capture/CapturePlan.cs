@@ -20,7 +20,7 @@ public sealed record CapturePlan(
     /// Talismans leave the skill and paragon positions Unassigned and have no glyph companion.
     /// </summary>
     public static CapturePlan Talisman(TalismanPosition position, Point hover) =>
-        new(CaptureSectionKind.Talismans, SkillPosition.Unassigned, hover, ParagonPosition.Unassigned, null, position);
+        new(CaptureSectionKind.Talisman, SkillPosition.Unassigned, hover, ParagonPosition.Unassigned, null, position);
 
     /// <summary>
     /// The node is the main hover; the glyph hover, when given, reveals the companion tooltip.

@@ -1,7 +1,9 @@
 using System.ComponentModel;
 using System.IO;
 using System.Text.Json.Serialization;
+#if WINDOWS
 using System.Windows.Media;
+#endif
 
 namespace D4BuildGenerator.Model;
 
@@ -148,6 +150,7 @@ public sealed class CapturedItem : INotifyPropertyChanged
 	/// </summary>
 	public double? MergeConfidence { get; init; }
 
+#if WINDOWS
 	/// <summary>In-memory preview; not serialized.</summary>
 	[JsonIgnore]
 	public ImageSource? Thumbnail { get; set; }
@@ -157,6 +160,7 @@ public sealed class CapturedItem : INotifyPropertyChanged
 	/// </summary>
 	[JsonIgnore]
 	public ImageSource? SecondaryThumbnail { get; set; }
+#endif
 
 	/// <summary>Unique identity of the capture.</summary>
 	public string Id { get; init; } = Guid.NewGuid().ToString("N");

@@ -43,3 +43,32 @@ public enum TalismanPosition
     Charm5,
     Charm6
 }
+
+public enum GearPosition
+{
+    Unassigned,
+    Helm,
+    Chest,
+    Gloves,
+    Pants,
+    Boots,
+    Amulet,
+    RingUpper,
+    RingLower,
+    TwoHandedBludgeoning,
+    DualWieldLeft,
+    DualWieldRight,
+    TwoHandedSlashing,
+    Ranged,
+    MainHand,
+    OffHand
+}
+
+/// <summary>
+/// The gear class whose weapon slots the equipment tab shows. Barbarian is the default (0).
+/// </summary>
+public enum CharacterClass
+{
+    Barbarian,
+    Warlock
+}

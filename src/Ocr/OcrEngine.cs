@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using Tesseract;
 
@@ -26,9 +27,27 @@ public sealed class OcrEngine : IDisposable
 
     /// <summary>Recognizes the frame's text, with each word's box in frame pixels.</summary>
     public OcrResult Run(Bitmap frame)
+        => Recognize(frame, new Rectangle(Point.Empty, frame.Size), turned: false, frame.Size);
+
+    /// <summary>
+    /// Recognizes only the part of the frame inside <paramref name="region"/>, which is clipped to
+    /// the frame first. With <paramref name="rotateGlyph"/> the part is turned a clockwise quarter
+    /// turn, so text standing bottom-to-top reads upright. Boxes still come back in frame pixels.
+    /// </summary>
+    public OcrResult RunRegion(Bitmap frame, Rectangle region, bool rotateGlyph = false)
+    {
+        var window = Rectangle.Intersect(region, new Rectangle(Point.Empty, frame.Size));
+        if (window.Width <= 0 || window.Height <= 0) return new OcrResult();
+        using var part = frame.Clone(window, PixelFormat.Format24bppRgb);
+        if (rotateGlyph) part.RotateFlip(RotateFlipType.Rotate90FlipNone);
+        return Recognize(part, window, rotateGlyph, frame.Size);
+    }
+
+    // Reads an image that shows the frame's window, turned or not.
+    private OcrResult Recognize(Bitmap image, Rectangle window, bool turned, Size frame)
     {
         // The threshold of 140 is the ImagePrep default, passed explicitly here.
-        using var prepared = ImagePrep.Prepare(frame, PrepScale, 140);
+        using var prepared = ImagePrep.Prepare(image, PrepScale, 140);
         using var pix = PixConverter.ToPix(prepared);
         using var page = _engine.Process(pix);
 
@@ -48,7 +67,7 @@ public sealed class OcrEngine : IDisposable
                 string word = iter.GetText(PageIteratorLevel.Word)?.Trim() ?? "";
                 if (word.Length == 0) continue;
                 float confidence = iter.GetConfidence(PageIteratorLevel.Word);
-                words.Add(new OcrWord(word, confidence, ToFrameSpace(box, frame)));
+                words.Add(new OcrWord(word, confidence, ToFrameSpace(box, window, turned, frame)));
             } while (iter.Next(PageIteratorLevel.Word));
         }
 
@@ -56,7 +75,7 @@ public sealed class OcrEngine : IDisposable
     }
 
     // Maps a box on the upscaled image back onto the frame, clipped to it.
-    private static Rectangle ToFrameSpace(Rect r, Bitmap frame)
+    private static Rectangle ToFrameSpace(Rect r, Rectangle window, bool turned, Size frame)
     {
         // At scale 2, a box from 101 to 150 maps to x 51 (50.5 rounds to even 50? no, Math.Round
         // gives 50) and width 25.
@@ -65,11 +84,14 @@ public sealed class OcrEngine : IDisposable
         // Ceiling, so a mapped box never ends up narrower than the word.
         int w = (int)Math.Ceiling(r.Width / PrepScale);
         int h = (int)Math.Ceiling(r.Height / PrepScale);
+        var box = new Rectangle(x, y, Math.Max(1, w), Math.Max(1, h));
+        // A turned window is turned back: the turned image is window.Height wide, and its
+        // columns are the window's rows counted from the bottom.
+        if (turned) box = new Rectangle(box.Y, window.Height - box.Right, box.Height, box.Width);
+        box.Offset(window.Location);
         // Rounding can push the box past the frame edge; intersecting clips it, and a box fully
         // outside comes back empty.
-        return Rectangle.Intersect(
-            new Rectangle(0, 0, frame.Width, frame.Height),
-            new Rectangle(x, y, Math.Max(1, w), Math.Max(1, h)));
+        return Rectangle.Intersect(new Rectangle(Point.Empty, frame), box);
     }
 
     public void Dispose()

@@ -16,6 +16,8 @@ public static class TooltipBorderRefiner
     private const int BottomStrokeBright = 95;
     private const int SeamProbe = 4;
     private const int BottomGrooveDark = 45;
+    // A frame corner's two strokes each run at least this far from it.
+    private const int CornerArm = 40;
 
     // Treat dark pixels between two nearly identical bright stroke rows as transparent
     // parchment in tooltips/notes framed by strong textured borders. The real frame then
@@ -36,16 +38,25 @@ public static class TooltipBorderRefiner
     public static Rectangle Refine(Bitmap frame, Rectangle bounds, Rectangle content)
         => Refine(LumaField.From(frame), frame.Width, frame.Height, bounds, content);
 
+    internal static Rectangle Refine(ILumaField g, int frameW, int frameH, Rectangle bounds, Rectangle content)
+        => Refine(g, frameW, frameH, bounds, content, margin: 0.065, maxContentGap: false, span: 0.06);
+
     /// <summary>
     /// The result never shrinks inside the recognised content, apart from the side overlap budget,
     /// and it is clipped to the frame.
     /// </summary>
-    internal static Rectangle Refine(ILumaField g, int frameW, int frameH, Rectangle bounds, Rectangle content)
+    /// <param name="margin">The wide side search's reach, as a fraction of the frame width.</param>
+    /// <param name="maxContentGap">Keeps the bottom edge within <paramref name="span"/> of the frame
+    /// height below the content's bottom.</param>
+    /// <param name="span">The top search's reach above the bounds, as a fraction of the frame height.</param>
+    internal static Rectangle Refine(ILumaField g, int frameW, int frameH, Rectangle bounds, Rectangle content,
+        double margin, bool maxContentGap, double span)
     {
-        // Example: a 300-pixel-wide box gives a margin of 27; 100 would clamp up to 16.
-        var margin = Math.Clamp((int)(bounds.Width * 0.09), 16, 44);
-        var sideMargin = Math.Clamp((int)(frameW * 0.065), 80, 180);
-        var topReach = Math.Max(64, (int)(frameH * 0.06));
+        var sideMargin = Math.Clamp((int)(frameW * margin), 80, 180);
+        var topReach = Math.Max(64, (int)(frameH * span));
+        var bottomLimit = maxContentGap ? content.Bottom + (int)(frameH * span) : int.MaxValue;
+        // Example: a 300-pixel-wide box gives a near margin of 27; 100 would clamp up to 16.
+        var nearMargin = Math.Clamp((int)(bounds.Width * 0.09), 16, 44);
         var bottomReach = Math.Max(8, (int)(frameH * 0.006));
         var searchTopReach = Math.Max(120, (int)(frameH * 0.095));
         var ySpanTop = bounds.Top + (int)(bounds.Height * 0.30);
@@ -60,9 +71,9 @@ public static class TooltipBorderRefiner
         var rightInnerLimit = Math.Max(0, content.Right - overlapBudget);
         // The near search runs first so a closer frame edge wins, and the wide search is used only
         // when nothing is found nearby.
-        var left = SnapSide(g, frameW, frameH, bounds.Left - margin, leftInnerLimit, ySpanTop, ySpanBot, sign: 1) ??
+        var left = SnapSide(g, frameW, frameH, bounds.Left - nearMargin, leftInnerLimit, ySpanTop, ySpanBot, sign: 1) ??
                    SnapSide(g, frameW, frameH, bounds.Left - sideMargin, leftInnerLimit, ySpanTop, ySpanBot, sign: 1) ?? bounds.Left;
-        var right = SnapSide(g, frameW, frameH, bounds.Right + margin, rightInnerLimit, ySpanTop, ySpanBot, sign: -1) ??
+        var right = SnapSide(g, frameW, frameH, bounds.Right + nearMargin, rightInnerLimit, ySpanTop, ySpanBot, sign: -1) ??
                     SnapSide(g, frameW, frameH, bounds.Right + sideMargin, rightInnerLimit, ySpanTop, ySpanBot, sign: -1) ?? bounds.Right;
         var rows = new RowMedians(g, xSpanLeft, xSpanRight, frameW, frameH);
         int top;
@@ -96,12 +107,12 @@ public static class TooltipBorderRefiner
                   ?? bounds.Top;
             innerTop = content.Top;
         }
-        var bottom = SnapBottomFrameStroke(rows, frameH, content.Bottom, bounds.Bottom + searchTopReach)
+        var bottom = SnapBottomFrameStroke(rows, frameH, content.Bottom, Math.Min(bounds.Bottom + searchTopReach, bottomLimit))
                      ?? SnapStrongestStep(
                          g,
                          frameW,
                          frameH,
-                         bounds.Bottom + bottomReach,
+                         Math.Min(bounds.Bottom + bottomReach, bottomLimit),
                          content.Bottom,
                          xSpanLeft,
                          xSpanRight,
@@ -110,6 +121,73 @@ public static class TooltipBorderRefiner
         return Rectangle.Intersect(Rectangle.FromLTRB(Math.Min(left, content.Left + overlapBudget),
             Math.Min(top, innerTop), Math.Max(right, content.Right - overlapBudget),
             Math.Max(bottom, content.Bottom)), new Rectangle(0, 0, frameW, frameH));
+    }
+
+    /// <summary>
+    /// Corner first: the frame's top-left and bottom-right corners, found near the bounds' own, give
+    /// the crop. Without both, the general refinement with the talisman reaches.
+    /// </summary>
+    internal static Rectangle RefineTalisman(ILumaField g, int frameW, int frameH, Rectangle bounds, Rectangle content)
+    {
+        var reachX = (int)(frameW * ItemRegionDetector.TalismanSideReachDeepFrac);
+        var reachY = (int)(frameH * ItemRegionDetector.TopBandDepthFrac);
+        var topLeft = FindCorner(g, frameW, frameH, new Point(bounds.Left, bounds.Top), reachX, reachY, sign: 1);
+        var bottomRight = FindCorner(g, frameW, frameH, new Point(bounds.Right - 1, bounds.Bottom - 1), reachX, reachY, sign: -1);
+        if (topLeft is not { } tl || bottomRight is not { } br)
+        {
+            return Refine(g, frameW, frameH, bounds, content,
+                margin: ItemRegionDetector.TalismanSideReachDeepFrac, maxContentGap: true,
+                span: ItemRegionDetector.TopBandDepthFrac);
+        }
+
+        return Rectangle.Intersect(Rectangle.FromLTRB(Math.Min(tl.X, content.Left), Math.Min(tl.Y, content.Top),
+            Math.Max(br.X + 1, content.Right), Math.Max(br.Y + 1, content.Bottom)), new Rectangle(0, 0, frameW, frameH));
+    }
+
+    /// <summary>
+    /// The frame corner nearest <paramref name="near"/>: a bright stroke running inward along the
+    /// row meets one running inward along the column (sign 1: right and down from a top-left
+    /// corner; -1: left and up from a bottom-right one). The corner found is walked outward to the
+    /// stroke's outer edge.
+    /// </summary>
+    private static Point? FindCorner(ILumaField g, int fw, int fh, Point near, int reachX, int reachY, int sign)
+    {
+        bool IsCorner(int x, int y)
+        {
+            for (var i = 0; i < CornerArm; i++)
+            {
+                int xi = x + sign * i, yi = y + sign * i;
+                if (xi < 0 || xi >= fw || yi < 0 || yi >= fh || g[xi, y] < StrokeBright || g[x, yi] < StrokeBright)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        Point? best = null;
+        var bestDistance = int.MaxValue;
+        for (var y = Math.Max(0, near.Y - reachY); y <= Math.Min(fh - 1, near.Y + reachY); y++)
+        {
+            for (var x = Math.Max(0, near.X - reachX); x <= Math.Min(fw - 1, near.X + reachX); x++)
+            {
+                var distance = Math.Abs(x - near.X) + Math.Abs(y - near.Y);
+                if (distance < bestDistance && IsCorner(x, y))
+                {
+                    best = new Point(x, y);
+                    bestDistance = distance;
+                }
+            }
+        }
+
+        if (best is not { } corner)
+        {
+            return null;
+        }
+
+        while (IsCorner(corner.X - sign, corner.Y)) corner.X -= sign;
+        while (IsCorner(corner.X, corner.Y - sign)) corner.Y -= sign;
+        return corner;
     }
 
     private static int? SnapSide(ILumaField g, int fw, int fh, int outer, int inner, int ySpanTop, int ySpanBot,

@@ -1,3 +1,4 @@
+using System.Drawing;
 using D4BuildGenerator.Ocr;
 
 namespace D4BuildGenerator.Recognition;
@@ -53,7 +54,7 @@ public static class TooltipIconExtender
         return bounds;
     }
 
-    private static int BrightEnd(ILumaField g, int y, int xs, int xe, Span<int> scratch)
+    internal static int BrightEnd(ILumaField g, int y, int xs, int xe, Span<int> scratch)
     {
         int i = 0;
         for (int x = xs; x < xe; x++) scratch[i++] = g[x, y];

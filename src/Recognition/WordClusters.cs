@@ -1,3 +1,4 @@
+using System.Drawing;
 using D4BuildGenerator.Ocr;
 
 namespace D4BuildGenerator.Recognition;
