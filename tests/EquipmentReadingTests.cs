@@ -9,7 +9,7 @@ public class EquipmentReadingTests
     public void Reads_the_framed_tooltip_and_not_the_other_text()
     {
         using var frame = Frames.New();
-        var panel = new Rectangle(700, 240, 420, 330);
+        var panel = new Rectangle(700, 240, 450, 340);
         Frames.Panel(frame, panel);
         Frames.Text(frame, "HARLEQUIN CREST", 740, 280, 28, Frames.Gold);
         Frames.Text(frame, "Unique Helm", 740, 318);
@@ -23,10 +23,11 @@ public class EquipmentReadingTests
         using var processor = new CaptureProcessor();
         using var result = processor.Process(frame);
 
-        Console.WriteLine($"{result.Name} | {result.Type} | {result.DetectionMethod} | {result.Region} | {result.OcrConfidence}");
         Assert.Equal("Harlequin Crest", result.Name);
         Assert.Equal("Unique Helm", result.Type);
-        Assert.True(result.Region.Contains(new Rectangle(740, 280, 300, 220)));
+        // The frame lies beyond the detector's padding; the crop snaps out to it.
+        Assert.Contains("+border", result.DetectionMethod);
+        Assert.True(panel.Contains(result.Region) && result.Region.Right > 1135 && result.Region.Bottom > 560, result.Region.ToString());
         Assert.False(result.Region.Contains(new Point(1500, 90)));
         Assert.False(result.Region.Contains(new Point(90, 980)));
     }
