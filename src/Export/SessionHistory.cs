@@ -33,14 +33,15 @@ public static class SessionHistory
     private static SessionHistoryEntry Entry(string root, DirectoryInfo folder)
     {
         var export = Path.Combine(root, folder.Name + ExportExtension);
-        var summary = File.Exists(export) ? ReadExport(export) : null;
+        var hasExport = File.Exists(export);
+        var summary = hasExport ? ReadExport(export) : null;
         return new SessionHistoryEntry(
             folder.Name,
             folder.FullName,
             string.IsNullOrWhiteSpace(summary?.Name) ? folder.Name : summary.Name,
             folder.LastWriteTime.ToString("yyyy-MM-dd HH:mm"),
             summary?.Items?.Count ?? 0,
-            File.Exists(export) ? Path.GetFileName(export) : "none");
+            hasExport ? Path.GetFileName(export) : "none");
     }
 
     // An export that can't be read or parsed shows as none was read.
