@@ -63,6 +63,9 @@ public sealed class CaptureFilesTests : IDisposable
             "Hover: 1,2,3",
             "Hover: 9,9",
             "Slot: Skill 99",
+            "Item ID: e1",
+            "Item ID: ",
+            "Slot: Skill 2",
             "[12:00:09] Captured 'Harlequin Crest' (Unique Helm) 300×400px at 10,20 -> item-1.png",
         ]);
 
@@ -73,6 +76,8 @@ public sealed class CaptureFilesTests : IDisposable
         Assert.Equal(new CaptureLogSlots.Placement(CaptureSectionKind.Skills, Skill: SkillPosition.Skill2), slots["a1"]);
         Assert.Equal(new CaptureLogSlots.Placement(CaptureSectionKind.Paragon, Paragon: ParagonPosition.Board3), slots["b2"]);
         Assert.False(slots.ContainsKey("c3"));
+        Assert.False(slots.ContainsKey("e1"));
+        Assert.False(slots.ContainsKey(""));
         Assert.Equal(new CaptureLogSlots.LoggedHover(new Point(100, 200), null), hovers["a1"]);
         Assert.Equal(new CaptureLogSlots.LoggedHover(new Point(7, 8), new Point(5, 6)), hovers["b2"]);
         Assert.False(hovers.ContainsKey("c3"));

@@ -132,7 +132,7 @@ public static class CaptureLogSlots
         .ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
 
     private const string SlotPrefix = "Slot: ";
-    private const string ItemIDPrefix = "Item ID: ";
+    private const string ItemIDPrefix = "Item ID:";
     private const string HoverPrefix = "Hover: ";
     private const string GlyphHoverPrefix = "Glyph hover: ";
 
