@@ -44,6 +44,12 @@ public sealed class SessionHistoryTests : IDisposable
         Assert.False(Directory.Exists(gone.SessionDirectory) || File.Exists(Path.Combine(_root, "gone.d4build")));
         Assert.True(Directory.Exists(kept) && File.Exists(Path.Combine(_root, "kept.d4build")));
 
+        var slashed = gone with { SessionDirectory = Session("slashed", DateTime.Now, "{}") + Path.DirectorySeparatorChar };
+        File.WriteAllText(Path.Combine(_root, ".d4build"), "not this session's");
+        Assert.True(SessionHistory.TryDelete(slashed, _root, out error), error);
+        Assert.False(Directory.Exists(slashed.SessionDirectory) || File.Exists(Path.Combine(_root, "slashed.d4build")));
+        Assert.True(File.Exists(Path.Combine(_root, ".d4build")));
+
         var outside = Directory.CreateDirectory(Path.Combine(kept, "nested")).FullName;
         Assert.False(SessionHistory.TryDelete(gone with { SessionDirectory = outside }, _root, out error));
         Assert.NotNull(error);

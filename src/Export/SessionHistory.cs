@@ -56,8 +56,8 @@ public static class SessionHistory
     /// </summary>
     public static bool TryDelete(SessionHistoryEntry entry, string root, out string? error)
     {
-        var folder = Path.GetFullPath(entry.SessionDirectory);
-        var parent = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(folder));
+        var folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(entry.SessionDirectory));
+        var parent = Path.GetDirectoryName(folder);
         if (!string.Equals(parent, Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)),
                 OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
         {
