@@ -254,7 +254,7 @@ public static class TooltipBorderRefiner
 
         // If the next column outward is nearly flat, with a score below 15, it is taken as the
         // seam so the whole stroke falls inside.
-        var seam = frameEdge + sign;
+        var seam = frameEdge - sign;
         return seam >= Probe && seam <= fw - 1 - Probe && ColumnScore(g, seam, ys, ye, sign, diffs) < 15
             ? seam
             : frameEdge;
