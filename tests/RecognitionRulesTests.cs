@@ -46,10 +46,13 @@ public class RecognitionRulesTests
         var byPower = ItemInfoExtractor.Extract([.. Line("Storm Crown", 800, 300), .. Line("Item Power 800", 800, 326), .. Line("+12 Armor", 800, 352)]);
         var byFirst = ItemInfoExtractor.Extract([.. Line("Storm Crown", 800, 300), .. Line("+12 Armor", 800, 326)]);
 
-        Assert.Equal(new ItemInfo("Storm Crown", ""), byPower);
+        Assert.Equal(new ItemInfo("Storm Crown", "Item Power 800"), byPower);
         Assert.Equal(new ItemInfo("Storm Crown", ""), byFirst);
         Assert.Equal(new ItemInfo("", ""), ItemInfoExtractor.Extract([]));
         Assert.Equal(new ItemInfo("Storm Crown", "Paragon"), ItemInfoExtractor.ExtractParagon([.. Line("+5 +5", 800, 280), .. Line("Storm Crown", 800, 300)]));
+        // Unsure words on a confident title line stay, short or long.
+        OcrWord[] title = [.. Line("Ball", 800, 300), .. Line("Of", 860, 300, confidence: 40), .. Line("Chain", 900, 300, confidence: 20), .. Line("Lightning", 980, 300)];
+        Assert.Equal(new ItemInfo("Ball Of Chain Lightning", "Skill"), ItemInfoExtractor.ExtractSkill(title));
     }
 
     [Fact]

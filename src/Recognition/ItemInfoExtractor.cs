@@ -66,6 +66,7 @@ public static class ItemInfoExtractor
         else if (slotLineIndex >= 0)
         {
             nameText = JoinLines(lines.Take(slotLineIndex).Where(HasSubstance));
+            typeText = LineText(lines[slotLineIndex]);
         }
         else
         {
@@ -157,7 +158,7 @@ public static class ItemInfoExtractor
 
     /// A low-confidence word is kept when it sits on a line of confident words.
     private static bool RescuesLineMate(OcrWord w, List<OcrWord> readable) =>
-        w.Confidence < 30f && LineMates.SitsOnAConfidentLine(w, readable);
+        LineMates.SitsOnAConfidentLine(w, readable);
 
     /// <summary>
     /// Only letters count, so lines of digits or symbols never qualify.
