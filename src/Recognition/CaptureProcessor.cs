@@ -249,9 +249,9 @@ public sealed class CaptureProcessor : IDisposable
             luma,
             frameW, frameH,
             bounds, content,
-            margin: section == CaptureSectionKind.Paragon ? 0.12 : 0.065,
+            margin: section == CaptureSectionKind.Paragon ? ParagonRegionDetector.SideReachDeepFrac : 0.065,
             maxContentGap: section != CaptureSectionKind.Paragon,
-            span: fullScreen ? 0.12 : 0.06);
+            span: fullScreen ? ItemRegionDetector.TopBandDepthFrac : 0.06);
     }
 
     /// <summary>The window-sizing settings for a section that anchors an OCR window at the

@@ -30,16 +30,12 @@ public static class ParagonRegionDetector
     public static DetectedRegion Detect(Size frame, IReadOnlyList<OcrWord> words, Point hover)
         => HoverAnchoredRegion.Detect(Settings, frame, words, hover);
 
-    /// <summary>
-    /// These values are written as literals, not taken from the constants above. Editing a constant
-    /// alone changes neither Detect nor RegionSettings.
-    /// </summary>
     private static readonly HoverRegionSettings Settings = new(
-        MinConfidence: 85, TopFrac: -0.200, BottomFrac: -0.035, DeadZoneFrac: 0, BandHalfWidthFrac: 0.06,
-        MinWords: 2, MinWidthFrac: 0.05, MinHeightFrac: 0.015, MaxWidthFrac: 0.22, MaxHeightFrac: 0.18,
-        PadXFrac: 0.013, PadYFrac: 0.016, MethodName: "paragon-region", NoTooltip: "no tooltip text above the hovered paragon icon",
+        MinConfidence, TopFrac, BottomFrac, DeadZoneFrac: 0, BandHalfWidthFrac,
+        MinWords, MinWidthFrac, MinHeightFrac, MaxWidthFrac, MaxHeightFrac,
+        PadXFrac, PadYFrac, MethodName: "paragon-region", NoTooltip: "no tooltip text above the hovered paragon icon",
         TooSmall: "text above the paragon icon is too small for a tooltip", TooLarge: "text above the paragon icon spans more than a tooltip",
-        TopPadYFrac: 0.055, SingleLineMaxHeightFrac: 0.042);
+        TopPadYFrac, SingleLineMaxHeightFrac: 0.042);
 
     /// <summary>
     /// This returns the same instance Detect passes to HoverAnchoredRegion, so other callers search
