@@ -226,9 +226,8 @@ public static class ItemInfoExtractor
         if (!tidied.Any(char.IsLetter) || !tidied.Where(char.IsLetter).All(char.IsUpper))
             return tidied;
         // Lowercased first because ToTitleCase leaves all-uppercase words unchanged.
-        var titled = System.Globalization.CultureInfo.InvariantCulture.TextInfo
+        return System.Globalization.CultureInfo.InvariantCulture.TextInfo
             .ToTitleCase(tidied.ToLowerInvariant());
-        return titled;
     }
 
     private static double MedianHeight(List<OcrWord> words)

@@ -77,7 +77,7 @@ public static class PageStatus
                 PageTone.Error, PublishAction.Retry, hasLink, CanCancel: failed.WillRetry);
         }
 
-        var view = state switch
+        return state switch
         {
             PageState.NotPublished => itemCount == 0
                 ? new PageView("", "Not published — capture something first.", PageTone.Quiet, PublishAction.None, false, false)
@@ -99,7 +99,6 @@ public static class PageStatus
             // Not a build this PC made: replacing it is a decision, not a default.
             _ => new PageView("Published", "Published (not from this PC)", PageTone.Ok, PublishAction.Replace, true, false),
         };
-        return view;
     }
 }
 
