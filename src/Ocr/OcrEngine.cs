@@ -77,8 +77,8 @@ public sealed class OcrEngine : IDisposable
     // Maps a box on the upscaled image back onto the frame, clipped to it.
     private static Rectangle ToFrameSpace(Rect r, Rectangle window, bool turned, Size frame)
     {
-        // At scale 2, a box from 101 to 150 maps to x 51 (50.5 rounds to even 50? no, Math.Round
-        // gives 50) and width 25.
+        // At scale 2, a box from 101 to 150 maps to x 50 (Math.Round takes 50.5 to the even 50)
+        // and width 25.
         int x = (int)Math.Round(r.X1 / PrepScale);
         int y = (int)Math.Round(r.Y1 / PrepScale);
         // Ceiling, so a mapped box never ends up narrower than the word.
